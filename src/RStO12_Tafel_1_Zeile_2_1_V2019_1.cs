@@ -39,8 +39,7 @@ namespace Subassembly
                 if (creationDateOfProxyDll < modificationDateOfSourceTemplate)
                     needToRecompile = true;
             }
-            else
-                return; // We have a compiled proxy but no source to verify against or update from. Assume compiled version is fine.
+            // Else we have a compiled proxy but no source to verify against or update from. Assume compiled version is fine and bind it.
 
             if (needToRecompile)
             {

@@ -85,6 +85,15 @@ namespace Subassembly.Tests
         }
 
         [Fact]
+        public void ProxyWithoutTemplateIsUsed()
+        {
+            RunHost();
+            File.Delete(Template);
+
+            AssertAllCallsReachProxy(RunHost());
+        }
+
+        [Fact]
         public void TemplateThatDoesNotCompileFailsLoadUntilMended()
         {
             RunHost();
