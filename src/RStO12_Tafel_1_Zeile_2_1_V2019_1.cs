@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.CodeDom.Compiler;
 using Microsoft.CSharp;
@@ -70,8 +71,8 @@ namespace Subassembly
             try
             {
                 Assembly assembly = Assembly.LoadFrom(dllFile);
-                // Passing true makes GetType throw if the type is absent. The catch below then
-                // leaves the method fields null.
+                // Passing true makes GetType throw if the type is absent. The catch below passes
+                // the cause on, so the load fails with it rather than with later null references.
                 var proxyClass = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.RStO12_Tafel_1_Zeile_2_1_V2019_1", true);
                 
                 _DrawMethod = proxyClass.GetMethod("Draw");
@@ -81,8 +82,9 @@ namespace Subassembly
 
                 _subassemblyProxy = Activator.CreateInstance(proxyClass);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new ApplicationException("Failed to bind the proxy from " + dllFile + "!", ex);
             }
         }
 
@@ -96,7 +98,8 @@ namespace Subassembly
                 CompilerResults results = provider.CompileAssemblyFromSource(compilerParams, sourceCodes);
                 if (results.Errors.HasErrors)
                 {
-                    throw new ApplicationException("Failed to compile assembly from source!" + results.Errors.ToString());
+                    // The collection's own ToString gives only its type name, so list each error.
+                    throw new ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, results.Errors.Cast<CompilerError>()));
                 }
             }
         }
