@@ -50,10 +50,7 @@ namespace Subassembly
                 proxyCode = proxyCode.Replace("%SubassemblyClassName_Proxy%", "RStO12_Tafel_1_Zeile_2_1_V2019_1");
                 proxyCode = proxyCode.Replace("%XamlFileName_Proxy%", "51898cad0fa34fac8fc70ac5be993f7c");
                 proxyCode = proxyCode.Replace("%Version_Proxy%", "13.0.613.0");
-                var dllPath1 = "System.Windows.Forms.dll";
-                var dllPath2 = "Microsoft.CSharp.dll";
-                var dllPath3 = "System.dll";
-                var references = new[] { dllPath1, dllPath2, dllPath3 };
+                var references = new[] { "System.Windows.Forms.dll", "Microsoft.CSharp.dll", "System.dll" };
                 // Need to recompile and replace the dll
                 if (File.Exists(proxyDll))
                     File.Delete(proxyDll);
