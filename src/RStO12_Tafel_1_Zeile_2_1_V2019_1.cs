@@ -33,11 +33,11 @@ namespace Subassembly
                 needToRecompile = true;
             else if (File.Exists(sourceTemplate))
             {
-                var creationDateOfProxyDll = File.GetLastWriteTime(proxyDll);
+                var modificationDateOfProxyDll = File.GetLastWriteTime(proxyDll);
                 var modificationDateOfSourceTemplate = File.GetLastWriteTime(sourceTemplate);
                 // The rebuild test compares last-write times. Touching the template is enough to
                 // force a recompile on the next load.
-                if (creationDateOfProxyDll < modificationDateOfSourceTemplate)
+                if (modificationDateOfProxyDll < modificationDateOfSourceTemplate)
                     needToRecompile = true;
             }
             // Else we have a compiled proxy but no source to verify against or update from. Assume compiled version is fine and bind it.
